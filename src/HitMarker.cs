@@ -210,7 +210,7 @@ public class HitMarker : Script
 		STAT_SODA_DRUNK = 374,
 		STAT_KILLS_WITH_UNARMED = 375,
 		STAT_KILLS_WITH_BASEBALL_BAT = 376,
-		STAT_KILLS_WITH_POOLCUE = 376,
+		STAT_KILLS_WITH_POOLCUE = 377,
 		STAT_KILLS_WITH_KNIFE = 378,
 		STAT_KILLS_WITH_GRENADE = 379,
 		STAT_KILLS_WITH_MOLOTOV = 380,
@@ -363,10 +363,7 @@ public class HitMarker : Script
 		// first tick reacts only to changes after load.
 		HurtPedsCount	= MemoryReflection.TimesHurtPeds();
 		BulletsLanded	= GetIntStat((int)gtaStats.STAT_BULLETS_HIT);
-		// This baseline reads the total-legitimate-kills stat, but the tick replaces Kills with a
-		// sum of per-weapon stats. The first compare after load is therefore between two different
-		// measures.
-		Kills			= GetIntStat((int)gtaStats.STAT_TOTAL_LEGITIMATE_KILLS);
+		Kills			= GetKills();
 		KillsByHeadshot	= GetIntStat((int)gtaStats.STAT_KILLS_BY_HEADSHOTS);
 		KillsByMelee	= GetIntStat((int)gtaStats.STAT_MELEE_KILLS);
 	
@@ -393,52 +390,7 @@ public class HitMarker : Script
             int HurtPedsCount0 = MemoryReflection.TimesHurtPeds();
             int BulletsLanded0 = GetIntStat((int)gtaStats.STAT_BULLETS_HIT);
             // Kill total is rebuilt each tick as a sum of per-weapon kill stats.
-            // STAT_KILLS_WITH_POOLCUE and STAT_KILLS_WITH_BASEBALL_BAT share the value 376, so
-            // that stat is counted twice.
-            int Kills0 = GetIntStat((int)gtaStats.STAT_KILLS_WITH_AA12_EXPLOSIVE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_AA12_REGULAR)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_ADVANCED_SNIPER)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_ASSAULT_RIFLE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_ASSAULT_SHOTGUN)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_AUTO_PISTOL)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_CARBINE_RIFLE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_PISTOL)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_SHOTGUN)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_SNIPER)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_17)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_18)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_19)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_20)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_21)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_22)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_23)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_24)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_3)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_5)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_GOLDEN_SMG)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_GRENADE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_GRENADELAUNCHER)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_LMG)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_MICRO_SMG)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_MINIGUN)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_P90)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_PIPEBOMB)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_PISTOL)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_PISTOL44)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_PUMP_SHOTGUN)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_ROCKET)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_RPG)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_SAWNOFF_SHOTGUN)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_SMG)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_SNIPER_RIFLE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_STICKY)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_BASEBALL_BAT)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_KNIFE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_POOL_CUE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_POOLCUE)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_UNARMED)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_MOLOTOV)
-                + GetIntStat((int)gtaStats.STAT_KILLS_WITH_FLAME_THROWER);
+            int Kills0 = GetKills();
             int KillsByHeadshot0 = GetIntStat((int)gtaStats.STAT_KILLS_BY_HEADSHOTS);
             int KillsByMelee0 = GetIntStat((int)gtaStats.STAT_MELEE_KILLS);
 
@@ -746,6 +698,55 @@ public class HitMarker : Script
 	{
 		// Reads a game integer stat by its number, using the gtaStats enum values.
 		return Function.Call<int>("GET_INT_STAT", statNum);
+	}
+
+	private int GetKills()
+	{
+		// The kill total of the tick and of its baseline in the constructor.
+		return GetIntStat((int)gtaStats.STAT_KILLS_WITH_AA12_EXPLOSIVE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_AA12_REGULAR)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_ADVANCED_SNIPER)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_ASSAULT_RIFLE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_ASSAULT_SHOTGUN)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_AUTO_PISTOL)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_CARBINE_RIFLE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_PISTOL)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_SHOTGUN)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_COMBAT_SNIPER)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_17)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_18)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_19)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_20)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_21)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_22)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_23)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_24)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_3)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_EPISODIC_5)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_GOLDEN_SMG)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_GRENADE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_GRENADELAUNCHER)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_LMG)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_MICRO_SMG)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_MINIGUN)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_P90)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_PIPEBOMB)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_PISTOL)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_PISTOL44)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_PUMP_SHOTGUN)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_ROCKET)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_RPG)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_SAWNOFF_SHOTGUN)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_SMG)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_SNIPER_RIFLE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_STICKY)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_BASEBALL_BAT)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_KNIFE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_POOL_CUE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_POOLCUE)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_UNARMED)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_MOLOTOV)
+			+ GetIntStat((int)gtaStats.STAT_KILLS_WITH_FLAME_THROWER);
 	}
 
 }

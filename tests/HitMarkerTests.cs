@@ -255,6 +255,20 @@ public class HitMarkerTests
 	}
 
 	[Fact]
+	public void CompatibilityModeCountsKillsFromLoadAndWithThePoolCue()
+	{
+		Game.Start(Scripts("Mark Melee Kills=true\n"));
+		Game.Stats[382] = 3;
+		HitMarker script = new HitMarker();
+		script.RaiseTick();
+		Assert.Equal(0, script.KillMarkerFrame);
+		Game.Stats[377] = 1;
+		Game.Stats[290] = 1;
+		script.RaiseTick();
+		Assert.Equal(1, script.KillMarkerFrame);
+	}
+
+	[Fact]
 	public void UnloadingTheScriptsDomainReleasesItsTextures()
 	{
 		ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", new Uri(typeof(Program).Assembly.CodeBase).LocalPath, Scripts("")));
