@@ -2,7 +2,6 @@
 // game's part from events on standard input, one a line (see sample.txt).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using GTA;
 
 public static class Program
