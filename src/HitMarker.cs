@@ -41,13 +41,13 @@ public class HitMarker : Script
 		}
 		
 		/// <summary>
-		/// Disposes reader, channel and output in that order.
+		/// Disposes output, channel and reader in that order, so playback stops before its stream goes.
 		/// </summary>
 		public void Dispose()
 		{
-			Stream.Dispose();
-			Channel.Dispose();
 			Player.Dispose();
+			Channel.Dispose();
+			Stream.Dispose();
 		}
 	}
 	
@@ -626,6 +626,7 @@ public class HitMarker : Script
 			if (killmark == null) KillMarkerTextures.Remove(killmark);
 			else killmark.Dispose();
 		}
+		if (KillAuraTexture != null) KillAuraTexture.Dispose();
 	}
 	
 	public void LoadHitSounds()

@@ -278,7 +278,7 @@ public class HitMarkerTests
 		using (Process example = Process.Start(start))
 		{
 			example.StandardInput.Close();
-			Assert.Equal("texture 1 released\ntexture 2 released\ntexture 3 released\ntexture 4 released\n", example.StandardOutput.ReadToEnd());
+			Assert.Equal("texture 1 released\ntexture 2 released\ntexture 3 released\ntexture 4 released\ntexture 5 released\n", example.StandardOutput.ReadToEnd());
 			example.WaitForExit();
 		}
 	}
