@@ -387,41 +387,41 @@ public class HitMarker : Script
 	{
         if (CompatibilityMode)
         {
-            int HurtPedsCount0 = MemoryReflection.TimesHurtPeds();
-            int BulletsLanded0 = GetIntStat((int)gtaStats.STAT_BULLETS_HIT);
+            int CurrentHurtPedsCount = MemoryReflection.TimesHurtPeds();
+            int CurrentBulletsLanded = GetIntStat((int)gtaStats.STAT_BULLETS_HIT);
             // Kill total is rebuilt each tick as a sum of per-weapon kill stats.
-            int Kills0 = GetKills();
-            int KillsByHeadshot0 = GetIntStat((int)gtaStats.STAT_KILLS_BY_HEADSHOTS);
-            int KillsByMelee0 = GetIntStat((int)gtaStats.STAT_MELEE_KILLS);
+            int CurrentKills = GetKills();
+            int CurrentKillsByHeadshot = GetIntStat((int)gtaStats.STAT_KILLS_BY_HEADSHOTS);
+            int CurrentKillsByMelee = GetIntStat((int)gtaStats.STAT_MELEE_KILLS);
 
-            bool IncreasedHurtPeds0 = (HurtPedsCount0 > HurtPedsCount);
-            bool LandedBullet0 = (BulletsLanded0 > BulletsLanded);
-            bool IncreasedKills0 = (Kills0 > Kills);
-            bool KilledWithHeadshot0 = (KillsByHeadshot0 > KillsByHeadshot);
-            bool KilledWithMelee0 = (KillsByMelee0 > KillsByMelee);
+            bool IncreasedHurtPeds = (CurrentHurtPedsCount > HurtPedsCount);
+            bool LandedBullet = (CurrentBulletsLanded > BulletsLanded);
+            bool IncreasedKills = (CurrentKills > Kills);
+            bool KilledWithHeadshot = (CurrentKillsByHeadshot > KillsByHeadshot);
+            bool KilledWithMelee = (CurrentKillsByMelee > KillsByMelee);
 
-            bool HitMarkerCondition0 = false;
-            bool KillMarkerCondition0 = false;
+            bool HitMarkerCondition = false;
+            bool KillMarkerCondition = false;
 
             // A hit needs both the hurt-peds counter and bullets-hit to rise within one tick.
             // Melee and fire hits never move bullets-hit, so in this mode they never mark.
-            if (IncreasedHurtPeds0 && LandedBullet0)
+            if (IncreasedHurtPeds && LandedBullet)
             {
-                HitMarkerCondition0 = true;
+                HitMarkerCondition = true;
             }
             // A kill is marked unless the melee-kill stat also rose while melee kill marks are
             // off. KillMarkFire and HitMarkFire are not checked here.
-            if (IncreasedKills0 && (!KilledWithMelee0 || KillMarkMelee))
+            if (IncreasedKills && (!KilledWithMelee || KillMarkMelee))
             {
-                KillMarkerCondition0 = true;
+                KillMarkerCondition = true;
             }
 
-            if (HitMarkerCondition0)
+            if (HitMarkerCondition)
             {
                 HitMarkerFrame = 1;
                 // In this mode a headshot sound needs a headshot kill within the same tick.
                 // Non-fatal headshots play the normal sound.
-                if (KilledWithHeadshot0 && HeadshotHitSounds.Count > 0)
+                if (KilledWithHeadshot && HeadshotHitSounds.Count > 0)
                 {
                     HeadshotHitSounds[rand.Next(HeadshotHitSounds.Count)].Play();
                 }
@@ -430,18 +430,18 @@ public class HitMarker : Script
                     NormalHitSounds[rand.Next(NormalHitSounds.Count)].Play();
                 }
             }
-            if (KillMarkerCondition0)
+            if (KillMarkerCondition)
             {
                 KillMarkerFrame = 1;
             }
 
             // Baselines always advance, even when nothing is marked, so one stat rise is reported
             // at most once.
-            HurtPedsCount = HurtPedsCount0;
-            BulletsLanded = BulletsLanded0;
-            Kills = Kills0;
-            KillsByHeadshot = KillsByHeadshot0;
-            KillsByMelee = KillsByMelee0;
+            HurtPedsCount = CurrentHurtPedsCount;
+            BulletsLanded = CurrentBulletsLanded;
+            Kills = CurrentKills;
+            KillsByHeadshot = CurrentKillsByHeadshot;
+            KillsByMelee = CurrentKillsByMelee;
         }
         else
         {
@@ -463,10 +463,10 @@ public class HitMarker : Script
                 HitPeds.Remove(ped);
             }
 
-            Ped[] OnlinePeds = World.GetAllPeds();
-            for (int i = 0; i < OnlinePeds.Length; i++)
+            Ped[] AllPeds = World.GetAllPeds();
+            for (int i = 0; i < AllPeds.Length; i++)
             {
-                Ped iped = OnlinePeds[i];
+                Ped iped = AllPeds[i];
                 if (!Exists(iped))
                     continue;
 
@@ -601,8 +601,8 @@ public class HitMarker : Script
 	
 	private void HitMarker_Cleanup(object sender, EventArgs e)
 	{
-		NAudioSFX[] normalSoundd = NormalHitSounds.ToArray();
-		foreach (NAudioSFX normal in normalSoundd)
+		NAudioSFX[] normalSounds = NormalHitSounds.ToArray();
+		foreach (NAudioSFX normal in normalSounds)
 		{
 			// Null entries are removed and others disposed. Disposed entries stay in their lists.
 			if (normal == null) NormalHitSounds.Remove(normal);

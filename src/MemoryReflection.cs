@@ -80,15 +80,15 @@ public static class MemoryReflection
         // Offset 0x1E4 holds the address of the last damaging entity, and it is compared directly
         // against another entity's MemoryAddress. The same slot is zeroed by
         // ResetLastDamageEntity.
-        int LastDamageEntity1 = *(int*)(BaseAddress + 0x1E4);
+        int LastDamageEntity = *(int*)(BaseAddress + 0x1E4);
         int OtherBaseAddress = otherPed.MemoryAddress();
-        if (LastDamageEntity1 < HitMarker.BaseAddress)
+        if (LastDamageEntity < HitMarker.BaseAddress)
             return false;
         if (OtherBaseAddress < HitMarker.BaseAddress)
             return false;
         // Both addresses have passed the lower bound, so two invalid addresses that happen to be
         // equal never count as a match.
-        if (LastDamageEntity1 == OtherBaseAddress)
+        if (LastDamageEntity == OtherBaseAddress)
             return true;
         return false;
     }
@@ -100,13 +100,13 @@ public static class MemoryReflection
             return false;
         // Reads the same 0x1E4 slot as the Ped overload, so one slot records either a ped or a
         // vehicle as the last damager.
-        int LastDamageEntity1 = *(int*)(BaseAddress + 0x1E4);
+        int LastDamageEntity = *(int*)(BaseAddress + 0x1E4);
         int OtherBaseAddress = vehicle.MemoryAddress();
-        if (LastDamageEntity1 < HitMarker.BaseAddress)
+        if (LastDamageEntity < HitMarker.BaseAddress)
             return false;
         if (OtherBaseAddress < HitMarker.BaseAddress)
             return false;
-        if (LastDamageEntity1 == OtherBaseAddress)
+        if (LastDamageEntity == OtherBaseAddress)
             return true;
         return false;
     }
@@ -118,8 +118,8 @@ public static class MemoryReflection
             return;
         // Clearing the slot to 0 drops it below the lower bound, so both LastDamagedBy overloads
         // return false until the game records new damage.
-        int* LastDamageEntity1 = (int*)(BaseAddress + 0x1E4);
-        *LastDamageEntity1 = 0;
+        int* LastDamageEntity = (int*)(BaseAddress + 0x1E4);
+        *LastDamageEntity = 0;
     }
 
     public static unsafe void ResetLastDamageWeapon(this Ped ped)
