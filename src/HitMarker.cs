@@ -631,7 +631,7 @@ public class HitMarker : Script
 	
 	public void LoadHitSounds()
 	{
-		List<string> AllHitFiles = new List<string>();
+		List<string> AllHitFiles;
 		// Files are sorted by name. Random picks don't depend on order, but texture order sets
 		// animation order.
 		AllHitFiles = Directory.GetFiles(Game.InstallFolder + "\\scripts\\HitMarker\\Body Sounds\\", "*.wav", SearchOption.TopDirectoryOnly).OrderBy(x => x).ToList();
@@ -648,7 +648,7 @@ public class HitMarker : Script
 	
 	public void LoadTextures()
 	{
-		List<string> AllHitTextures = new List<string>();
+		List<string> AllHitTextures;
 		// Hit and kill textures play in file-name order, one per rendered frame. On-screen size
 		// comes from the first file, and later files are stretched to it.
 		AllHitTextures = Directory.GetFiles(Game.InstallFolder + "\\scripts\\HitMarker\\Hit Markers\\", "*.png", SearchOption.TopDirectoryOnly).OrderBy(x => x).ToList();

@@ -44,8 +44,7 @@ public static class MemoryReflection
         int CPlayerInfo = *(int*)(CPed + 0x228);
         if (CPlayerInfo <= HitMarker.BaseAddress)
             return -1;
-        int TimesHurtPeds = *(int*)(CPlayerInfo + 0x540);
-        return TimesHurtPeds;
+        return *(int*)(CPlayerInfo + 0x540);
     }
 
     public static unsafe int LastDamageWeapon(this Ped ped)
@@ -55,8 +54,7 @@ public static class MemoryReflection
             return -1;
         // Offset 0x1EC is 492 in decimal, the same byte that ResetLastDamageWeapon sets to -1. It
         // is read as a signed byte, so the -1 "no weapon" marker stays -1 after widening to int.
-        int weapon = *(sbyte*)(BaseAddress + 0x1EC);
-        return weapon;
+        return *(sbyte*)(BaseAddress + 0x1EC);
     }
 
     public static unsafe int GetMaxHealth(this Ped ped)
@@ -66,8 +64,7 @@ public static class MemoryReflection
             return -100;
         // The maximum health is stored as a float and truncated toward zero, so 200.9 becomes 200.
         // The -100 failure value keeps a missing address apart from a real reading.
-        int weapon = (int)*(float*)(BaseAddress + 0xA94);
-        return weapon;
+        return (int)*(float*)(BaseAddress + 0xA94);
     }
 
     public static unsafe bool LastDamagedBy(this Ped ped, Ped otherPed)
@@ -139,12 +136,9 @@ public static class MemoryReflection
         GTA.Native.Pointer bone = new GTA.Native.Pointer(typeof(int));
         Function.Call("GET_CHAR_LAST_DAMAGE_BONE", ped, bone);
 
-        int boneInt = (int)bone;
-
         // The raw id is cast without any range check. An id with no matching Bone member still
         // converts and later yields "" from GetName.
-        Bone lastbone = (Bone)boneInt;
-        return lastbone;
+        return (Bone)(int)bone;
     }
 
     /// <summary>
